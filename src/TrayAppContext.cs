@@ -208,6 +208,10 @@ namespace ClassBroadcast
             _ws.Start();
             ApiClient.Log("运行时启动，设备: " + _cfg.DeviceCode);
 
+            // StartRuntime can run on the thread pool (from Bootstrap), so the timers are created
+            // on the UI thread, where their ticks are delivered.
+            _ui.Post(delegate
+            {
             System.Windows.Forms.Timer hb = new System.Windows.Forms.Timer();
             hb.Interval = 60 * 1000;
             hb.Tick += delegate { Task.Run((Action)_api.Heartbeat); };
@@ -217,6 +221,7 @@ namespace ClassBroadcast
             pull.Interval = 5 * 60 * 1000;
             pull.Tick += delegate { PullOffline(); };
             pull.Start();
+            }, null);
         }
 
         private void OnWsReconnected() { PullOffline(); }
