@@ -24,7 +24,7 @@ namespace ClassBroadcast
             Controls.Add(_state);
             Controls.Add(test);
             // 每次显示时刷新状态，绑定可能已在面板关闭期间完成
-            Activated += delegate
+            VisibleChanged += delegate
             {
                 _state.Text = "设备码：" + cfg.DeviceCode
                     + "\n绑定教室：" + (cfg.Bound ? cfg.RoomName : "未绑定")

@@ -1,6 +1,6 @@
 // Stand-in for the classroom broadcast server: the device side of the server contract in
 // DESIGN.md, kept in memory, plus a /stub/ teacher side for tries and tests. Files (voice and
-// tts WAV, updates named receiver-<version>.exe) are served from one folder, --files (default ./files).
+// tts WAV, updates named receiver-<version>.exe) are served from one folder, --files (default files/).
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
