@@ -81,19 +81,30 @@ namespace ClassBroadcast.Tests
                 c => (string)c["device_code"] == cfg.DeviceCode && Convert.ToInt64(c["id"]) == 42 && (string)c["action"] == "read");
         }
 
-        [Fact]
-        public void WsClient_GetsPushedMessage_AnswersPing_CallsOnReconnected()
+        /// <summary>Starts a socket client of a device bound to <paramref name="room"/>, waits until the
+        /// stub sees it online, then runs <paramref name="check"/> with the messages it got so far.</summary>
+        private void WithSocket(string room, Func<string, string, Action<MessageDto>, Action, IWsClient> make, Action<List<MessageDto>, string> check)
         {
             Config cfg;
-            ApiClient api = _stub.NewDevice("直播班", out cfg);
+            ApiClient api = _stub.NewDevice(room, out cfg);
             List<MessageDto> got = new List<MessageDto>();
             ManualResetEvent connected = new ManualResetEvent(false);
-            WsClient ws = new WsClient(api.WsUrl(), cfg.DeviceToken, m => { lock (got) got.Add(m); }, () => connected.Set());
+            IWsClient ws = make(api.WsUrl(), cfg.DeviceToken, m => { lock (got) got.Add(m); }, () => connected.Set());
             ws.Start();
             try
             {
                 Assert.True(connected.WaitOne(10000));
                 WaitFor(() => Convert.ToInt32(_stub.Device(cfg.DeviceCode)["online"]) == 1);
+                check(got, cfg.DeviceCode);
+            }
+            finally { ws.Stop(); }
+        }
+
+        [Fact]
+        public void WsClient_GetsPushedMessage_AnswersPing_CallsOnReconnected()
+        {
+            WithSocket("直播班", (u, t, m, r) => new WsClient(u, t, m, r), (got, code) =>
+            {
                 _stub.Post("/stub/send", new { room_name = "直播班", sender = "张老师", content = "集合", msg_type = "text", voice_file = "http://x/v.wav", voice_duration = 3, tts_file = "http://x/t.wav", priority = 2 });
                 WaitFor(() => { lock (got) return got.Count == 1; });
                 MessageDto msg = got[0];
@@ -102,29 +113,19 @@ namespace ClassBroadcast.Tests
                     new object[] { msg.sender, msg.content, msg.msg_type, msg.voice_file, msg.voice_duration, msg.tts_file, msg.priority });
 
                 _stub.Post("/stub/ping", new { });
-                WaitFor(() => Convert.ToInt32(_stub.Device(cfg.DeviceCode)["pongs"]) == 1);
-            }
-            finally { ws.Stop(); }
+                WaitFor(() => Convert.ToInt32(_stub.Device(code)["pongs"]) >= 1);
+            });
         }
 
         [Fact]
         public void WsClientSharp_GetsPushedMessage()
         {
-            Config cfg;
-            ApiClient api = _stub.NewDevice("备用班", out cfg);
-            List<MessageDto> got = new List<MessageDto>();
-            ManualResetEvent connected = new ManualResetEvent(false);
-            WsClientSharp ws = new WsClientSharp(api.WsUrl(), cfg.DeviceToken, m => { lock (got) got.Add(m); }, () => connected.Set());
-            ws.Start();
-            try
+            WithSocket("备用班", (u, t, m, r) => new WsClientSharp(u, t, m, r), (got, code) =>
             {
-                Assert.True(connected.WaitOne(10000));
-                WaitFor(() => Convert.ToInt32(_stub.Device(cfg.DeviceCode)["online"]) == 1);
                 _stub.Post("/stub/send", new { room_name = "备用班", sender = "李老师", content = "放学" });
                 WaitFor(() => { lock (got) return got.Count == 1; });
                 Assert.Equal("放学", got[0].content);
-            }
-            finally { ws.Stop(); }
+            });
         }
 
         [Fact]

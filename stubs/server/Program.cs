@@ -151,6 +151,7 @@ app.MapPost("/stub/bind-request", (JsonObject body) =>
 app.MapPost("/stub/send", async (JsonObject body) =>
 {
     string room = (string)body["room_name"];
+    if (string.IsNullOrEmpty(room)) return Results.BadRequest(new { error = "room_name is required" });
     body.Remove("room_name");
     long id;
     lock (gate)
