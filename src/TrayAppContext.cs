@@ -337,9 +337,9 @@ namespace ClassBroadcast
         private void TestBroadcast()
         {
             if (_panel != null) _panel.Hide();
-            // The test message takes the next id, for example 41 after 40. Playing it moves
-            // _lastId forward as well.
-            EnqueueAndPlay(new MessageDto { id = _lastId + 1, sender = "本机测试", content = "【测试】这是一条测试播报，弹屏和语音都正常的话，单击屏幕关闭。", tts_file = null });
+            // The test message takes id 0, which no server message has, so it neither moves
+            // _lastId past a real message nor shares a real message's id.
+            EnqueueAndPlay(new MessageDto { id = 0, sender = "本机测试", content = "【测试】这是一条测试播报，弹屏和语音都正常的话，单击屏幕关闭。", tts_file = null });
         }
 
         // 演示模式：6 秒后自动弹一条教室通知

@@ -51,6 +51,25 @@ namespace ClassBroadcast.Tests
         }
 
         [Fact]
+        public void TrayTestBroadcast_ShowsPopup_KeepsPullPosition()
+        {
+            // With no server, only the panel's local test broadcast plays.
+            Config cfg = new Config { ServerUrl = "http://127.0.0.1:1", Uuid = "uuid-tray", DeviceCode = "123456", Bound = true, RoomName = "测试班", LastMsgId = 40 };
+            TrayAppContext tray = new TrayAppContext(cfg);
+            int shown = 0;
+            Timer close = new Timer { Interval = 200 };
+            close.Tick += delegate { foreach (PopupForm p in Application.OpenForms.OfType<PopupForm>().ToList()) { shown++; p.Close(); } };
+            close.Start();
+            typeof(TrayAppContext).GetMethod("ShowPanel", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tray, null);
+            using (MainPanelForm panel = Application.OpenForms.OfType<MainPanelForm>().Single())
+                FindButton(panel, "测试播报").PerformClick();
+            close.Stop();
+            Assert.Equal(1, shown);
+            // The test message is no server message, so the pull position stays.
+            Assert.Equal(40, cfg.LastMsgId);
+        }
+
+        [Fact]
         public void ActivateForm_ClosesBoundOnceServerBindsDevice()
         {
             Config cfg;
