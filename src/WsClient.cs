@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -48,8 +49,11 @@ namespace ClassBroadcast
             // the sequence is 1, 2, 5, 10, 30, 60, 60 and so on.
             int[] backoff = { 1, 2, 5, 10, 30, 60 };
             int idx = 0;
+            // This loop's own source: after Stop and a new Start, _cts is the new loop's, and this
+            // loop still sees its own cancelled and ends.
+            CancellationTokenSource cts = _cts;
 
-            while (_cts != null && !_cts.IsCancellationRequested)
+            while (cts != null && !cts.IsCancellationRequested)
             {
                 try
                 {
@@ -58,10 +62,11 @@ namespace ClassBroadcast
                         ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(15);
                         // The linked token ends the connect attempt after 10 seconds or when Stop
                         // is called, whichever comes first.
-                        CancellationTokenSource timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
-                        timeoutCts.CancelAfter(10_000);
-                        await ws.ConnectAsync(new Uri(_url + "?token=" + Uri.EscapeDataString(_token)), timeoutCts.Token);
-                        timeoutCts.Dispose();
+                        using (CancellationTokenSource timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(cts.Token))
+                        {
+                            timeoutCts.CancelAfter(10_000);
+                            await ws.ConnectAsync(new Uri(_url + "?token=" + Uri.EscapeDataString(_token)), timeoutCts.Token);
+                        }
 
                         // A successful connect resets the backoff, so the next drop waits 1 second
                         // again.
@@ -82,12 +87,12 @@ namespace ClassBroadcast
                 }
 
                 // After Stop, leave the loop at once instead of waiting out a delay.
-                if (_cts == null || _cts.IsCancellationRequested) break;
+                if (cts == null || cts.IsCancellationRequested) break;
 
                 int wait = backoff[Math.Min(idx, backoff.Length - 1)];
                 if (idx < backoff.Length - 1) idx++;
                 // Cancelling during the delay throws, and that ends the loop.
-                try { await Task.Delay(wait * 1000, _cts.Token); }
+                try { await Task.Delay(wait * 1000, cts.Token); }
                 catch { break; }
             }
         }
@@ -97,9 +102,10 @@ namespace ClassBroadcast
             byte[] buffer = new byte[16384];
             while (ws.State == WebSocketState.Open && !_cts.IsCancellationRequested)
             {
-                StringBuilder sb = new StringBuilder();
+                MemoryStream bytes = new MemoryStream();
                 WebSocketReceiveResult result = null;
-                // A message can arrive in several frames, and they are joined until EndOfMessage.
+                // A message can arrive in several frames. Their bytes are joined until EndOfMessage
+                // and decoded once, so a character split across frames stays whole.
                 do
                 {
                     result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), _cts.Token);
@@ -109,11 +115,11 @@ namespace ClassBroadcast
                         try { await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", _cts.Token); } catch { }
                         return;
                     }
-                    sb.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                    bytes.Write(buffer, 0, result.Count);
                 }
                 while (result != null && !result.EndOfMessage);
 
-                string text = sb.ToString();
+                string text = Encoding.UTF8.GetString(bytes.ToArray());
                 if (text.Length == 0) continue;
 
                 try

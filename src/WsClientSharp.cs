@@ -27,6 +27,7 @@ namespace ClassBroadcast
         private readonly Action _onReconnected;
 
         private volatile bool _stopping;
+        private volatile Thread _thread;         // 当前的重连循环线程;旧线程醒来后见到不是自己即退出
         private WebSocket _ws;
 
         public WsClientSharp(string url, string token,
@@ -43,6 +44,7 @@ namespace ClassBroadcast
             _stopping = false;
             var t = new Thread(RunLoop);
             t.IsBackground = true;
+            _thread = t;
             t.Start();
         }
 
@@ -60,7 +62,7 @@ namespace ClassBroadcast
             int[] backoff = { 1, 2, 5, 10, 30, 60 };
             int step = 0;
 
-            while (!_stopping)
+            while (!_stopping && _thread == Thread.CurrentThread)
             {
                 try
                 {
@@ -95,8 +97,8 @@ namespace ClassBroadcast
                 }
 
                 // Checked again after the catch so Stop() during a connect attempt exits without
-                // sleeping.
-                if (_stopping) break;
+                // sleeping, and a loop replaced by a later Start() ends.
+                if (_stopping || _thread != Thread.CurrentThread) break;
                 // Index is clamped to the last slot, so after five failures every retry waits 60
                 // s; e.g. step 0→1 s, step 5 and beyond→60 s.
                 int wait = backoff[Math.Min(step, backoff.Length - 1)];

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -83,7 +85,7 @@ namespace ClassBroadcast.Tests
 
         /// <summary>Starts a socket client of a device bound to <paramref name="room"/>, waits until the
         /// stub sees it online, then runs <paramref name="check"/> with the messages it got so far.</summary>
-        private void WithSocket(string room, Func<string, string, Action<MessageDto>, Action, IWsClient> make, Action<List<MessageDto>, string> check)
+        private void WithSocket(string room, Func<string, string, Action<MessageDto>, Action, IWsClient> make, Action<List<MessageDto>, string, IWsClient> check)
         {
             Config cfg;
             ApiClient api = _stub.NewDevice(room, out cfg);
@@ -95,7 +97,7 @@ namespace ClassBroadcast.Tests
             {
                 Assert.True(connected.WaitOne(10000));
                 WaitFor(() => Convert.ToInt32(_stub.Device(cfg.DeviceCode)["online"]) == 1);
-                check(got, cfg.DeviceCode);
+                check(got, cfg.DeviceCode, ws);
             }
             finally { ws.Stop(); }
         }
@@ -103,7 +105,7 @@ namespace ClassBroadcast.Tests
         [Fact]
         public void WsClient_GetsPushedMessage_AnswersPing_CallsOnReconnected()
         {
-            WithSocket("直播班", (u, t, m, r) => new WsClient(u, t, m, r), (got, code) =>
+            WithSocket("直播班", (u, t, m, r) => new WsClient(u, t, m, r), (got, code, ws) =>
             {
                 _stub.Post("/stub/send", new { room_name = "直播班", sender = "张老师", content = "集合", msg_type = "text", voice_file = "http://x/v.wav", voice_duration = 3, tts_file = "http://x/t.wav", priority = 2 });
                 WaitFor(() => { lock (got) return got.Count == 1; });
@@ -114,18 +116,47 @@ namespace ClassBroadcast.Tests
 
                 _stub.Post("/stub/ping", new { });
                 WaitFor(() => Convert.ToInt32(_stub.Device(code)["pongs"]) >= 1);
+
+                // After a restart only the new loop connects, so the next message comes once.
+                ws.Stop();
+                ws.Start();
+                Thread.Sleep(3000);
+                _stub.Post("/stub/send", new { room_name = "直播班", content = "再集合" });
+                WaitFor(() => { lock (got) return got.Count >= 2; });
+                Thread.Sleep(500);
+                Assert.Equal(2, got.Count);
             });
         }
 
         [Fact]
         public void WsClientSharp_GetsPushedMessage()
         {
-            WithSocket("备用班", (u, t, m, r) => new WsClientSharp(u, t, m, r), (got, code) =>
+            WithSocket("备用班", (u, t, m, r) => new WsClientSharp(u, t, m, r), (got, code, ws) =>
             {
                 _stub.Post("/stub/send", new { room_name = "备用班", sender = "李老师", content = "放学" });
                 WaitFor(() => { lock (got) return got.Count == 1; });
                 Assert.Equal("放学", got[0].content);
             });
+        }
+
+        [Fact]
+        public void WsClientSharp_RestartDuringBackoff_LeavesOneLoop()
+        {
+            // A server that drops every connection counts the client's attempts.
+            TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            int attempts = 0;
+            new Thread(() => { try { while (true) { server.AcceptTcpClient().Close(); Interlocked.Increment(ref attempts); } } catch { } }) { IsBackground = true }.Start();
+            WsClientSharp ws = new WsClientSharp("ws://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/ws", "t", null, null);
+            ws.Start();
+            WaitFor(() => attempts == 1);
+            ws.Stop();
+            ws.Start();
+            Thread.Sleep(2500);
+            ws.Stop();
+            server.Stop();
+            // The new loop tries at once and 1 s later; the stopped one, asleep in its backoff, no more.
+            Assert.Equal(3, attempts);
         }
 
         [Fact]
