@@ -40,19 +40,17 @@ namespace ClassBroadcast
             StartShowSignalListener();
             // Bootstrap makes blocking network calls, so it runs on the thread pool and reaches
             // the UI only through _ui.
-            Task.Run((Action)Bootstrap);
-            string serverUrl = cfg.ServerUrl;
-            Task.Run(() => AutoUpdater.Loop(serverUrl));
+            Task.Run(Bootstrap);
+            Task.Run(() => AutoUpdater.Loop(cfg.ServerUrl));
         }
 
         private void StartShowSignalListener()
         {
-            bool created;
             try
             {
                 // A named auto-reset event lets another process ask this instance to show its
                 // panel. Each Set wakes one WaitOne and opens the panel once.
-                _showEvent = new EventWaitHandle(false, EventResetMode.AutoReset, "ClassBroadcastReceiver_ShowPanel", out created);
+                _showEvent = new EventWaitHandle(false, EventResetMode.AutoReset, "ClassBroadcastReceiver_ShowPanel");
                 new Thread(() =>
                 {
                     try
@@ -214,7 +212,7 @@ namespace ClassBroadcast
             {
             System.Windows.Forms.Timer hb = new System.Windows.Forms.Timer();
             hb.Interval = 60 * 1000;
-            hb.Tick += delegate { Task.Run((Action)_api.Heartbeat); };
+            hb.Tick += delegate { Task.Run(_api.Heartbeat); };
             hb.Start();
 
             System.Windows.Forms.Timer pull = new System.Windows.Forms.Timer();
@@ -228,13 +226,12 @@ namespace ClassBroadcast
 
         private void PullOffline()
         {
-            ApiClient api = _api;
             // _lastId is read here, so the pull asks for messages after the highest id already
             // played.
             long last = _lastId;
             Task.Run(() =>
             {
-                PullResp r = api.Pull(last);
+                PullResp r = _api.Pull(last);
                 if (r == null || r.messages == null) return;
                 // Pulled messages take the same path as live ones, so an id already queued or on
                 // screen is dropped by _inflight.
@@ -275,7 +272,7 @@ namespace ClassBroadcast
                 try
                 {
                     ApiClient.Log("收到消息 #" + msg.id + ": " + msg.content);
-                    using (PopupForm f = new PopupForm(msg, (Action<string>)delegate(string action) { ReportDone(msg, action); }))
+                    using (PopupForm f = new PopupForm(msg, delegate(string action) { ReportDone(msg, action); }))
                         f.ShowDialog();
                 }
                 catch (Exception ex) { ApiClient.Log("弹播异常 #" + msg.id + " : " + ex.Message); }
@@ -292,9 +289,7 @@ namespace ClassBroadcast
 
         private void ReportDone(MessageDto msg, string action)
         {
-            ApiClient api = _api;
-            long id = msg.id;
-            Task.Run(() => api.Confirm(id, action));
+            Task.Run(() => _api.Confirm(msg.id, action));
         }
 
         private void CheckPendingBinds()
@@ -303,12 +298,11 @@ namespace ClassBroadcast
             // running. Send keeps this flag set until every dialog has been answered.
             if (_bindChecking || _cfg.Demo) return;
             _bindChecking = true;
-            ApiClient api = _api;
             Task.Run(delegate
             {
                 try
                 {
-            PendingBindsResp r = api.PendingBinds();
+            PendingBindsResp r = _api.PendingBinds();
             if (r == null || r.binds == null || r.binds.Count == 0) return;
             ApiClient.Log("收到 " + r.binds.Count + " 条绑定申请，等待审批");
             _ui.Send(delegate {
@@ -317,14 +311,13 @@ namespace ClassBroadcast
                     // Stop asking if demo mode is switched on while requests are still being
                     // shown.
                     if (_cfg.Demo) break;
-                    int rid = b.request_id;
                     using (BindRequestForm f = new BindRequestForm(b.nickname, b.room_name))
                     {
                         DialogResult dr = f.ShowDialog();
                         // Any result other than Yes or No sends no reply, so the request may come
                         // back on the next poll.
-                        if (dr == DialogResult.Yes) Task.Run(() => api.BindReply(rid, "approve"));
-                        else if (dr == DialogResult.No) Task.Run(() => api.BindReply(rid, "reject"));
+                        if (dr == DialogResult.Yes) Task.Run(() => _api.BindReply(b.request_id, "approve"));
+                        else if (dr == DialogResult.No) Task.Run(() => _api.BindReply(b.request_id, "reject"));
                     }
                 }
             }, null);
