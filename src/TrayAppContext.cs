@@ -210,15 +210,15 @@ namespace ClassBroadcast
             // on the UI thread, where their ticks are delivered.
             _ui.Post(delegate
             {
-            System.Windows.Forms.Timer hb = new System.Windows.Forms.Timer();
-            hb.Interval = 60 * 1000;
-            hb.Tick += delegate { Task.Run(_api.Heartbeat); };
-            hb.Start();
+                System.Windows.Forms.Timer hb = new System.Windows.Forms.Timer();
+                hb.Interval = 60 * 1000;
+                hb.Tick += delegate { Task.Run(_api.Heartbeat); };
+                hb.Start();
 
-            System.Windows.Forms.Timer pull = new System.Windows.Forms.Timer();
-            pull.Interval = 5 * 60 * 1000;
-            pull.Tick += delegate { PullOffline(); };
-            pull.Start();
+                System.Windows.Forms.Timer pull = new System.Windows.Forms.Timer();
+                pull.Interval = 5 * 60 * 1000;
+                pull.Tick += delegate { PullOffline(); };
+                pull.Start();
             }, null);
         }
 
@@ -302,25 +302,25 @@ namespace ClassBroadcast
             {
                 try
                 {
-            PendingBindsResp r = _api.PendingBinds();
-            if (r == null || r.binds == null || r.binds.Count == 0) return;
-            ApiClient.Log("收到 " + r.binds.Count + " 条绑定申请，等待审批");
-            _ui.Send(delegate {
-                foreach (PendingBindItem b in r.binds)
-                {
-                    // Stop asking if demo mode is switched on while requests are still being
-                    // shown.
-                    if (_cfg.Demo) break;
-                    using (BindRequestForm f = new BindRequestForm(b.nickname, b.room_name))
-                    {
-                        DialogResult dr = f.ShowDialog();
-                        // Any result other than Yes or No sends no reply, so the request may come
-                        // back on the next poll.
-                        if (dr == DialogResult.Yes) Task.Run(() => _api.BindReply(b.request_id, "approve"));
-                        else if (dr == DialogResult.No) Task.Run(() => _api.BindReply(b.request_id, "reject"));
-                    }
-                }
-            }, null);
+                    PendingBindsResp r = _api.PendingBinds();
+                    if (r == null || r.binds == null || r.binds.Count == 0) return;
+                    ApiClient.Log("收到 " + r.binds.Count + " 条绑定申请，等待审批");
+                    _ui.Send(delegate {
+                        foreach (PendingBindItem b in r.binds)
+                        {
+                            // Stop asking if demo mode is switched on while requests are still being
+                            // shown.
+                            if (_cfg.Demo) break;
+                            using (BindRequestForm f = new BindRequestForm(b.nickname, b.room_name))
+                            {
+                                DialogResult dr = f.ShowDialog();
+                                // Any result other than Yes or No sends no reply, so the request may come
+                                // back on the next poll.
+                                if (dr == DialogResult.Yes) Task.Run(() => _api.BindReply(b.request_id, "approve"));
+                                else if (dr == DialogResult.No) Task.Run(() => _api.BindReply(b.request_id, "reject"));
+                            }
+                        }
+                    }, null);
                 }
                 catch (Exception ex) { ApiClient.Log("绑定申请检查异常: " + ex.Message); }
                 finally { _bindChecking = false; }
