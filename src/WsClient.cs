@@ -129,7 +129,7 @@ namespace ClassBroadcast
                     Dictionary<string, object> dict = Js.Deserialize<object>(text) as Dictionary<string, object>;
                     if (dict == null) continue;
 
-                    string type = dict.TryGetValue("type", out object o1) ? Convert.ToString(o1) : "";
+                    string type = dict.TryGetValue("type", out object value) ? Convert.ToString(value) : "";
                     // The server's application-level ping gets a text pong, separate from the
                     // socket's own keep-alive.
                     if (type == "ping")
@@ -142,14 +142,14 @@ namespace ClassBroadcast
                     MessageDto m = new MessageDto();
                     // A missing field keeps its default, so a frame without an id stays at 0 and
                     // is not passed on.
-                    if (dict.TryGetValue("id", out object o2)) m.id = Convert.ToInt64(o2);
-                    if (dict.TryGetValue("sender", out o2)) m.sender = Convert.ToString(o2);
-                    if (dict.TryGetValue("content", out o2)) m.content = Convert.ToString(o2);
-                    if (dict.TryGetValue("msg_type", out o2)) m.msg_type = Convert.ToString(o2);
-                    if (dict.TryGetValue("voice_file", out o2)) m.voice_file = Convert.ToString(o2);
-                    if (dict.TryGetValue("voice_duration", out o2)) m.voice_duration = Convert.ToInt32(o2);
-                    if (dict.TryGetValue("tts_file", out o2)) m.tts_file = Convert.ToString(o2);
-                    if (dict.TryGetValue("priority", out o2)) m.priority = Convert.ToInt32(o2);
+                    if (dict.TryGetValue("id", out value)) m.id = Convert.ToInt64(value);
+                    if (dict.TryGetValue("sender", out value)) m.sender = Convert.ToString(value);
+                    if (dict.TryGetValue("content", out value)) m.content = Convert.ToString(value);
+                    if (dict.TryGetValue("msg_type", out value)) m.msg_type = Convert.ToString(value);
+                    if (dict.TryGetValue("voice_file", out value)) m.voice_file = Convert.ToString(value);
+                    if (dict.TryGetValue("voice_duration", out value)) m.voice_duration = Convert.ToInt32(value);
+                    if (dict.TryGetValue("tts_file", out value)) m.tts_file = Convert.ToString(value);
+                    if (dict.TryGetValue("priority", out value)) m.priority = Convert.ToInt32(value);
                     if (m.id > 0 && _onMessage != null) _onMessage(m);
                 }
                 catch (Exception ex)
